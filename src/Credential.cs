@@ -1,0 +1,6 @@
+public class Credential
+{
+  public string Type;
+  public string User;
+  public string Password;
+}
