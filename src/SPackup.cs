@@ -40,6 +40,15 @@ public class SPackup {
 		MySettings = Settings.Load();
 		UpdateRequested();
 
+		StartServer();
+		MyServer.SetPublicKey(MySettings.ServerKey);
+
+		while(true){
+			Thread.Sleep(1000);
+		}
+	}
+
+	private static void StartServer(){
 		MyServer = new Server(MySettings.LocalPort);
 		MyServer.SetUpdateRequestedDelegate(new Server.Request_d(UpdateRequested));
 		MyServer.SetBackupRequestedDelegate(new Server.Request_d(BackupRequested));
@@ -48,11 +57,6 @@ public class SPackup {
 		MyServer.SetBackupSetsDelegate(new Server.RequestData_d(GetBackupSetsRequested));
 		MyServer.SetBackupEntitiesDelegate(new Server.RequestData_d(GetBackupEntities));
 		MyServer.SetEntityDelegate(new Server.RequestDataArg_d(GetEntity));
-		MyServer.SetPublicKey(MySettings.ServerKey);
-
-		while(true){
-			Thread.Sleep(1000);
-		}
 	}
 
 	public static void UpdateRequested(){
@@ -133,6 +137,7 @@ public class SPackup {
 
 		if(loadServerSettings != null){
 			MySettings = loadServerSettings;
+			settingsLoaded = 1;
 			Settings.Save(MySettings);
 			Log.Do(LogLevel.Debug, "Settings saved");
 		} else Log.Do(LogLevel.Warning, "No settings available. Using current.");
@@ -140,7 +145,7 @@ public class SPackup {
 		if(MyServer != null){
 			if(MyServer.GetPort() != MySettings.LocalPort){
 				MyServer.Stop();
-				MyServer = new Server(MySettings.LocalPort);
+				StartServer();
 				Log.Do(LogLevel.Debug, "(Re)starting server");
 			}
 			MyServer.SetPublicKey(MySettings.ServerKey);

@@ -74,7 +74,9 @@ public class Server
     {
         running = false;
         tcpListener.Stop();
-        listenThread.Join();
+        // Update requests run on the listening thread, which then ends by itself
+        if (Thread.CurrentThread != listenThread)
+            listenThread.Join();
     }
 
 
