@@ -255,7 +255,7 @@ public class SPackup {
 		List<Entity> cleanTasks = new List<Entity>();
 		DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
 		Dictionary<string, string> options = MySettings.GetStandardOptions();
-		options["restore-time"] = epoch.AddSeconds(Double.Parse(date)).ToString("yyyy-MM-d HH:mm:ss");
+		options["restore-time"] = epoch.ToLocalTime().AddSeconds(Double.Parse(date)).ToString("yyyy-MM-d HH:mm:ss");
 		options["file-to-restore"] = "";
 
 		for(int i = 1; i < entities.Count(); i += 2){
@@ -383,7 +383,7 @@ public class SPackup {
 		Log.Do(LogLevel.Info, "Listing backup files");
 		DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
 		Dictionary<string, string> options = MySettings.GetStandardOptions();
-		options["restore-time"] = epoch.AddSeconds(Double.Parse(date)).ToString("yyyy-MM-d HH:mm:ss");
+		options["restore-time"] = epoch.ToLocalTime().AddSeconds(Double.Parse(date)).ToString("yyyy-MM-d HH:mm:ss");
 		Log.Do(LogLevel.Debug, "Options used to list files:");
 		Log.Do(LogLevel.Debug, options);
 

@@ -30,7 +30,7 @@ public class BackupTests
         Assert.All(sets, s => Assert.True(s.IsEncrypted));
         Assert.True(sets[1].Time > sets[0].Time);
 
-        options["restore-time"] = new DateTime(1970, 1, 1).AddSeconds(sets[0].Time).ToString("yyyy-MM-d HH:mm:ss");
+        options["restore-time"] = new DateTime(1970, 1, 1).ToLocalTime().AddSeconds(sets[0].Time).ToString("yyyy-MM-d HH:mm:ss");
         Assert.Equal(new[] { Path.Combine(data, "a.txt") }, SPackup.ListFiles(target, options));
         report = SPackup.Restore(target, new List<string> { restored }, options);
         Assert.Equal("", report["Error"]);

@@ -35,7 +35,7 @@ namespace Duplicati.Library.Main
 
     public class Interface
     {
-        private const string TimeFormat = "yyyyMMdd'T'HHmmss";
+        private const string TimeFormat = "yyyyMMdd'T'HHmmss'Z'";
 
         private class StoredFile
         {
@@ -95,7 +95,7 @@ namespace Duplicati.Library.Main
             Dictionary<string, StoredFile> before = full ? new Dictionary<string, StoredFile>()
                 : previous.Files.ToDictionary(f => previous.Folders[f.Folder] + f.Path);
 
-            string setName = time.ToString(TimeFormat, CultureInfo.InvariantCulture) + (full ? "-full" : "-inc");
+            string setName = time.ToUniversalTime().ToString(TimeFormat, CultureInfo.InvariantCulture) + (full ? "-full" : "-inc");
             string setFolder = Path.Combine(target, setName);
             Directory.CreateDirectory(setFolder);
             Manifest manifest = new Manifest { Folders = sources, Files = new List<StoredFile>() };
@@ -235,11 +235,11 @@ namespace Duplicati.Library.Main
             {
                 string[] parts = folder.Name.Split('-');
                 if (parts.Length != 2 || (parts[1] != "full" && parts[1] != "inc")
-                    || !DateTime.TryParseExact(parts[0], TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime time))
+                    || !DateTime.TryParseExact(parts[0], TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime time))
                     continue;
                 sets.Add(new ManifestEntry
                 {
-                    Time = time,
+                    Time = time.ToLocalTime(),
                     IsFull = parts[1] == "full",
                     IsEncrypted = File.Exists(Path.Combine(folder.FullName, "manifest.aes")),
                     Filesize = folder.EnumerateFiles().Sum(f => f.Length),
