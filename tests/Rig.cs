@@ -66,6 +66,11 @@ public sealed class Rig : IDisposable
         return Directory.CreateDirectory(Path.Combine(new[] { Root }.Concat(names).ToArray())).FullName;
     }
 
+    public JObject Entity(string fullName, string name)
+    {
+        return new JObject { ["FullName"] = fullName, ["Name"] = name, ["IsDirectory"] = true };
+    }
+
     public void WriteSettings()
     {
         File.WriteAllText(Path.Combine(MasterDir, "settings.json"), Settings.ToString());
@@ -206,6 +211,8 @@ public sealed class Rig : IDisposable
             UseShellExecute = false
         };
         info.Environment["VBOX_USER_HOME"] = Path.Combine(Root, "vbox");
+        // Away from UTC, so that a backup's time that is turned back the wrong way shows
+        info.Environment["TZ"] = "Asia/Tokyo";
         Process process = Process.Start(info);
         foreach (StreamReader reader in output == null ? new StreamReader[0] : new[] { process.StandardOutput, process.StandardError })
         {

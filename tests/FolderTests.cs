@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class FolderTests
+{
+    private static string Data(Rig rig)
+    {
+        string data = rig.Folder("data", "sub");
+        File.WriteAllText(Path.Combine(data, "b.txt"), "deep");
+        data = Path.GetDirectoryName(data);
+        File.WriteAllText(Path.Combine(data, "a.txt"), "first");
+        return data;
+    }
+
+    private static Rig WithData(out string data, Action<JObject> configure = null)
+    {
+        Rig rig = new Rig(configure);
+        data = Data(rig);
+        rig.Settings["BackupEntities"] = new JArray(rig.Entity("Filesystem" + data, "data"));
+        rig.WriteSettings();
+        rig.Send("update");
+        return rig;
+    }
+
+    [Fact]
+    public void BrowsesTheFilesystem()
+    {
+        using Rig rig = new Rig();
+        string data = Data(rig);
+        Assert.Contains("\"FullName\":\"Filesystem\"", rig.Send("getbackupentities"));
+        JArray root = JArray.Parse(rig.Send("getentity", "Filesystem"));
+        Assert.Equal("Filesystem/", (string)Assert.Single(root)["FullName"]);
+        JArray entities = JArray.Parse(rig.Send("getentity", "Filesystem" + data));
+        Assert.Equal(new[] { "Filesystem" + data + "/sub", "Filesystem" + data + "/a.txt" }, entities.Select(e => (string)e["FullName"]));
+        Assert.Equal(new[] { true, false }, entities.Select(e => (bool)e["IsDirectory"]));
+    }
+
+    [Fact]
+    public void BackupReportsItsFiguresAndAMissingFolderAsAnError()
+    {
+        using Rig rig = WithData(out string data);
+        rig.Send("backup");
+        JObject report = rig.WaitForReport();
+        Assert.Equal("", (string)report["Error"]);
+        Assert.Equal("2", (string)report["ExaminedFiles"]);
+        Assert.Equal("agent1", (string)report["BackupFolder"]);
+        Assert.True(Directory.Exists(Path.Combine(rig.Root, "target", "agent1")));
+
+        rig.Settings["BackupEntities"] = new JArray(rig.Entity("Filesystem" + data + "-missing", "missing"));
+        rig.WriteSettings();
+        rig.Send("update");
+        rig.Send("backup");
+        Assert.Contains("not found", (string)rig.WaitForReport(2)["Error"]);
+        Assert.Equal("", rig.Send("ping"));
+    }
+
+    [Fact]
+    public void BackupSetsShowAChangeAsIncrementalAndThePasswordAsEncrypted()
+    {
+        using Rig rig = WithData(out string data, s => s["Password"] = "backup-secret");
+        rig.Send("backup");
+        rig.WaitForReport();
+        File.WriteAllText(Path.Combine(data, "a.txt"), "second version");
+        rig.Send("backup");
+        Assert.Equal("Incremental", (string)rig.WaitForReport(2)["BackupType"]);
+        JArray sets = JArray.Parse(rig.Send("getbackupsets"));
+        Assert.Equal(new[] { true, false }, sets.Select(s => (bool)s["IsFull"]));
+        Assert.All(sets, s => Assert.True((bool)s["IsEncrypted"]));
+    }
+
+    [Fact]
+    public void LoadBackupSendsTheFilesOfTheSetToTheMaster()
+    {
+        using Rig rig = WithData(out string data);
+        rig.Send("backup");
+        rig.WaitForReport();
+        File.Delete(Path.Combine(data, "a.txt"));
+        rig.Send("backup");
+        rig.WaitForReport(2);
+        string time = JArray.Parse(rig.Send("getbackupsets"))[0]["Time"].ToString();
+        rig.Send("loadbackup", time);
+        JObject loaded = rig.WaitForMaster("saveloadedbackup");
+        Assert.Equal(time, (string)loaded["date"]);
+        Assert.Equal(new[] { data + "/a.txt", data + "/sub/b.txt" }, JArray.Parse((string)loaded["backup"]).Select(f => (string)f).OrderBy(f => f, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void RestoreBringsALostFileBackAndAFileIntoAnotherFolder()
+    {
+        using Rig rig = WithData(out string data);
+        string other = rig.Folder("other");
+        File.WriteAllText(Path.Combine(other, "o.txt"), "other");
+        rig.Settings["BackupEntities"] = new JArray(rig.Entity("Filesystem" + data, "data"), rig.Entity("Filesystem" + other, "other"));
+        rig.WriteSettings();
+        rig.Send("update");
+        rig.Send("backup");
+        rig.WaitForReport();
+        string time = JArray.Parse(rig.Send("getbackupsets"))[0]["Time"].ToString();
+        File.Delete(Path.Combine(data, "a.txt"));
+        string elsewhere = rig.Folder("elsewhere");
+
+        JArray entities = new JArray(
+            new JObject { ["FullName"] = "Filesystem" + data + "/a.txt" }, new JObject(),
+            new JObject { ["FullName"] = "Filesystem" + data + "/sub/b.txt" }, new JObject { ["FullName"] = "Filesystem" + elsewhere });
+        rig.Send("restore", time, entities.ToString(Newtonsoft.Json.Formatting.None));
+        JObject report = rig.WaitForReport(2);
+        Assert.Equal("", (string)report["Error"]);
+        Assert.Equal("first", File.ReadAllText(Path.Combine(data, "a.txt")));
+        Assert.Equal("deep", File.ReadAllText(Path.Combine(elsewhere, "b.txt")));
+        string restore = Path.Combine(rig.AgentDir, "Restore");
+        Assert.False(Directory.Exists(restore) && Directory.EnumerateFileSystemEntries(restore).Any());
+    }
+
+    [Fact]
+    public void TheScheduleStartsABackupByItself()
+    {
+        using Rig rig = WithData(out string data, s => s["BackupCron"] = "* * * * *");
+        Assert.Equal("", (string)rig.WaitForReport(1, 90)["Error"]);
+    }
+}
