@@ -174,10 +174,35 @@ public class Virtualbox : Backupresource
 
     public override void PrepareRestoreEntity(string entity, Entity e)
     {
+        if (!HasResource())
+            throw new BackupException("This Computer does not have the resource " + GetName());
+
+        string snapfolder = GetSnapshotFolder(entity);
+        if (snapfolder == null)
+            throw new BackupException("No snapshot folder found for vm " + entity);
+
+        e["FinalPath"] = Path.Combine(snapfolder, "SPackup-" + GetName() + "-" + e.Name);
     }
 
+    /// <summary>
+    /// Moves a restored file into the target vm's snapshot folder
+    /// </summary>
     public override string CleanupRestoreEntity(string entity, Entity e, string target, Entity te)
     {
+        string snapfolder = GetSnapshotFolder(target);
+        if (snapfolder == null)
+            return "No snapshot folder found for vm " + target;
+
+        string fname = Path.Combine(snapfolder, e["Directory"]);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(fname));
+            File.Move(e["RestorePath"], fname, true);
+        }
+        catch (IOException x)
+        {
+            return "Can't move restored file " + e["RestorePath"] + " --> " + fname + ": " + x.Message;
+        }
         return "";
     }
 
