@@ -9,7 +9,7 @@ public class AgentTests
     [Fact]
     public void FirstStartRegistersAndSavesTheSettingsWithoutPasswords()
     {
-        using Rig rig = new Rig(s => s["Password"] = "backup-secret");
+        using Rig rig = new Rig(r => r.Settings["Password"] = "backup-secret");
         Assert.Contains("registerserver: box (a test box)", rig.MasterLog);
         Assert.Contains("<RSAKeyValue>", File.ReadAllText(Path.Combine(rig.AgentDir, "certificate.xml")));
         JObject saved = JObject.Parse(File.ReadAllText(Path.Combine(rig.AgentDir, "Settings.json")));

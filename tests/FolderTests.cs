@@ -15,13 +15,16 @@ public class FolderTests
         return data;
     }
 
-    private static Rig WithData(out string data, Action<JObject> configure = null)
+    private static Rig WithData(out string data, Action<Rig> configure = null)
     {
-        Rig rig = new Rig(configure);
-        data = Data(rig);
-        rig.Settings["BackupEntities"] = new JArray(rig.Entity("Filesystem" + data, "data"));
-        rig.WriteSettings();
-        rig.Send("update");
+        string folder = null;
+        Rig rig = new Rig(r =>
+        {
+            folder = Data(r);
+            r.Settings["BackupEntities"] = new JArray(r.Entity("Filesystem" + folder, "data"));
+            configure?.Invoke(r);
+        });
+        data = folder;
         return rig;
     }
 
@@ -60,7 +63,7 @@ public class FolderTests
     [Fact]
     public void BackupSetsShowAChangeAsIncrementalAndThePasswordAsEncrypted()
     {
-        using Rig rig = WithData(out string data, s => s["Password"] = "backup-secret");
+        using Rig rig = WithData(out string data, r => r.Settings["Password"] = "backup-secret");
         rig.Send("backup");
         rig.WaitForReport();
         File.WriteAllText(Path.Combine(data, "a.txt"), "second version");
@@ -90,12 +93,13 @@ public class FolderTests
     [Fact]
     public void RestoreBringsALostFileBackAndAFileIntoAnotherFolder()
     {
-        using Rig rig = WithData(out string data);
-        string other = rig.Folder("other");
-        File.WriteAllText(Path.Combine(other, "o.txt"), "other");
-        rig.Settings["BackupEntities"] = new JArray(rig.Entity("Filesystem" + data, "data"), rig.Entity("Filesystem" + other, "other"));
-        rig.WriteSettings();
-        rig.Send("update");
+        string other = null;
+        using Rig rig = WithData(out string data, r =>
+        {
+            other = r.Folder("other");
+            File.WriteAllText(Path.Combine(other, "o.txt"), "other");
+            ((JArray)r.Settings["BackupEntities"]).Add(r.Entity("Filesystem" + other, "other"));
+        });
         rig.Send("backup");
         rig.WaitForReport();
         string time = JArray.Parse(rig.Send("getbackupsets"))[0]["Time"].ToString();
@@ -117,7 +121,7 @@ public class FolderTests
     [Fact]
     public void TheScheduleStartsABackupByItself()
     {
-        using Rig rig = WithData(out string data, s => s["BackupCron"] = "* * * * *");
+        using Rig rig = WithData(out _, r => r.Settings["BackupCron"] = "* * * * *");
         Assert.Equal("", (string)rig.WaitForReport(1, 90)["Error"]);
     }
 }

@@ -38,8 +38,9 @@ public sealed class MySQLTests : IDisposable
 
     private Rig Start(string password = Password)
     {
-        return new Rig(s =>
+        return new Rig(r =>
         {
+            JObject s = r.Settings;
             s["Credentials"] = new JArray(new JObject { ["Type"] = "MySQL", ["User"] = User, ["Password"] = password });
             s["BackupEntities"] = new JArray(new JObject { ["FullName"] = "MySQL" + database, ["Name"] = database });
         });

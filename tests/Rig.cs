@@ -27,7 +27,7 @@ public sealed class Rig : IDisposable
     private Process master, agent;
     private readonly StringBuilder masterOutput = new StringBuilder(), agentOutput = new StringBuilder();
 
-    public Rig(Action<JObject> configure = null)
+    public Rig(Action<Rig> configure = null)
     {
         Settings = new JObject
         {
@@ -40,7 +40,7 @@ public sealed class Rig : IDisposable
             ["BackupEntities"] = new JArray(),
             ["Credentials"] = new JArray()
         };
-        configure?.Invoke(Settings);
+        configure?.Invoke(this);
         Directory.CreateDirectory(AgentDir);
         Directory.CreateDirectory(MasterDir);
         WriteSettings();
@@ -142,6 +142,7 @@ public sealed class Rig : IDisposable
         {
             try { p.Kill(true); p.WaitForExit(); } catch (InvalidOperationException) { }
         }
+        Directory.Delete(Root, true);
     }
 
     public static int FreePort()

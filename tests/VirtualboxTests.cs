@@ -36,12 +36,13 @@ public class VirtualboxTests
     [Fact]
     public void BackupOfASnapshotCleansUpAndRefusesAMachineThatHasOne()
     {
-        using Rig rig = new Rig();
-        string web = Machine(rig, "11111111-aaaa", "web");
-        Machine(rig, "22222222-bbbb", "db", "33333333-cccc before update\n");
-        rig.Settings["BackupEntities"] = new JArray(Entity("11111111-aaaa", "web"), Entity("22222222-bbbb", "db"));
-        rig.WriteSettings();
-        rig.Send("update");
+        string web = null;
+        using Rig rig = new Rig(r =>
+        {
+            web = Machine(r, "11111111-aaaa", "web");
+            Machine(r, "22222222-bbbb", "db", "33333333-cccc before update\n");
+            r.Settings["BackupEntities"] = new JArray(Entity("11111111-aaaa", "web"), Entity("22222222-bbbb", "db"));
+        });
         rig.Send("backup");
         JObject report = rig.WaitForReport();
         Assert.Contains("Cannot backup a vm with a snapshot", (string)report["Error"]);
@@ -53,12 +54,13 @@ public class VirtualboxTests
     [Fact]
     public void RestorePutsTheSnapshotFilesIntoTheTargetMachine()
     {
-        using Rig rig = new Rig();
-        Machine(rig, "11111111-aaaa", "web");
-        string db = Machine(rig, "22222222-bbbb", "db");
-        rig.Settings["BackupEntities"] = new JArray(Entity("11111111-aaaa", "web"));
-        rig.WriteSettings();
-        rig.Send("update");
+        string db = null;
+        using Rig rig = new Rig(r =>
+        {
+            Machine(r, "11111111-aaaa", "web");
+            db = Machine(r, "22222222-bbbb", "db");
+            r.Settings["BackupEntities"] = new JArray(Entity("11111111-aaaa", "web"));
+        });
         rig.Send("backup");
         rig.WaitForReport();
         string time = JArray.Parse(rig.Send("getbackupsets"))[0]["Time"].ToString();
