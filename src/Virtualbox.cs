@@ -177,11 +177,10 @@ public class Virtualbox : Backupresource
         if (!HasResource())
             throw new BackupException("This Computer does not have the resource " + GetName());
 
+        // Without a snapshot folder FinalPath stays empty, and the restore leaves the vm out
         string snapfolder = GetSnapshotFolder(entity);
-        if (snapfolder == null)
-            throw new BackupException("No snapshot folder found for vm " + entity);
-
-        e["FinalPath"] = Path.Combine(snapfolder, "SPackup-" + GetName() + "-" + e.Name);
+        if (snapfolder != null)
+            e["FinalPath"] = Path.Combine(snapfolder, "SPackup-" + GetName() + "-" + e.Name);
     }
 
     /// <summary>
