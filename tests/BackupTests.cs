@@ -40,5 +40,6 @@ public class BackupTests
         report = SPackup.Restore(target, new List<string> { Path.Combine(root, "other") }, options);
         Assert.NotEqual("", report["Error"]);
         Assert.False(Directory.Exists(Path.Combine(root, "other")));
+        Directory.Delete(root, true);
     }
 }
