@@ -121,7 +121,7 @@ namespace Duplicati.Library.Main
                     }
                     else
                     {
-                        if (before.ContainsKey(sources[i] + stored.Path)) modified++; else added++;
+                        if (old == null) added++; else modified++;
                         stored.Set = setName;
                         stored.Blob = "f" + manifest.Files.Count;
                         WriteBlob(Path.Combine(setFolder, stored.Blob), File.ReadAllBytes(file));
