@@ -305,7 +305,7 @@ public class SPackup {
 						fileInDatabase    = fileInDatabase.Substring(0, fileInDatabase.Length - 1);
 					while(chosenTarget[chosenTarget.Length       - 1] == '/' || chosenTarget[chosenTarget.Length       - 1] == '\\')
 						chosenTarget    = chosenTarget.Substring(0, chosenTarget.Length - 1);
-					if(fileInDatabase.ToLower().StartsWith(chosenTarget.ToLower())){
+					if(fileInDatabase.ToLower().StartsWith(chosenTarget.ToLower()) && (fileInDatabase.Length == chosenTarget.Length || fileInDatabase[chosenTarget.Length] == '/' || fileInDatabase[chosenTarget.Length] == '\\')){
 						Entity cleanEntity = new Entity(source);
 						cleanEntity["SourceFolder"] = sourceFolders[sourceFolderIndex];
 						cleanEntity["Directory"] = relativeFile;

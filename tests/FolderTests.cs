@@ -98,6 +98,8 @@ public class FolderTests
         {
             other = r.Folder("other");
             File.WriteAllText(Path.Combine(other, "o.txt"), "other");
+            // A file whose name starts with the lost file's name is left out of its restore
+            File.WriteAllText(Path.Combine(r.Folder("data"), "a.txt.old"), "old");
             ((JArray)r.Settings["BackupEntities"]).Add(r.Entity("Filesystem" + other, "other"));
         });
         rig.Send("backup");
