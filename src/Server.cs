@@ -159,121 +159,134 @@ public class Server
 
             TcpClient client = tcpListener.AcceptTcpClient();
 
-            NetworkStream clientStream = client.GetStream();
-            StreamWriter writer = new StreamWriter(clientStream);
+            try
+            {
+                NetworkStream clientStream = client.GetStream();
+                // A client that sends nothing is given up, so that the next one is served
+                clientStream.ReadTimeout = 10000;
+                StreamWriter writer = new StreamWriter(clientStream);
             
 
-            int bytesRead = clientStream.Read(buffer, 0, 4096);
-            if (bytesRead == 0)
-                continue;
+                int bytesRead = clientStream.Read(buffer, 0, 4096);
+                if (bytesRead == 0)
+                    continue;
 
-            string[] recv = (new ASCIIEncoding()).GetString(buffer, 0, bytesRead).Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                string[] recv = (new ASCIIEncoding()).GetString(buffer, 0, bytesRead).Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 
-            string retval = "";
+                string retval = "";
 
-            bool verify = false;
-            if (recv.Length > 0)
-            {
-                if (recv[0] == "ping")
+                bool verify = false;
+                if (recv.Length > 0)
                 {
-                    Log.Do(LogLevel.Debug, "Ping received");
-                    verify = true;
-                }
-                else
-                {
-                    //Check the signature to verify the request's authenticity
-
-                    if (publicKey == null)
+                    if (recv[0] == "ping")
                     {
-                        Log.Do(LogLevel.Warning, "No public key set. Cannot execute command");
+                        Log.Do(LogLevel.Debug, "Ping received");
+                        verify = true;
                     }
                     else
                     {
-                        try
-                        {
-                            RSACryptoServiceProvider RSA = new RSACryptoServiceProvider();
-                            RSA.FromXmlString(publicKey);
-                            string data = "";
-                            for (int i = 0; i < recv.Length - 1; i++)
-                            {
-                                if (i > 0)
-                                    data += Environment.NewLine;
-                                data += recv[i];
-                            }
+                        //Check the signature to verify the request's authenticity
 
-                            if (RSA.VerifyData(Encoding.ASCII.GetBytes(data), new SHA1CryptoServiceProvider(), Convert.FromBase64String(recv[recv.Length - 1])))
-                            {
-                                verify = true;
-                            }
-                            else
-                            {
-                                Log.Do(LogLevel.Warning, "Cannot verify signature of package " + recv[0]);
-                            }
-
-                        }
-                        catch (Exception x)
+                        if (publicKey == null)
                         {
-                            Log.Do(LogLevel.Error, "Error using RSACryptoServiceProvider: " + x.Message);
+                            Log.Do(LogLevel.Warning, "No public key set. Cannot execute command");
                         }
+                        else
+                        {
+                            try
+                            {
+                                RSACryptoServiceProvider RSA = new RSACryptoServiceProvider();
+                                RSA.FromXmlString(publicKey);
+                                string data = "";
+                                for (int i = 0; i < recv.Length - 1; i++)
+                                {
+                                    if (i > 0)
+                                        data += Environment.NewLine;
+                                    data += recv[i];
+                                }
+
+                                if (RSA.VerifyData(Encoding.ASCII.GetBytes(data), new SHA1CryptoServiceProvider(), Convert.FromBase64String(recv[recv.Length - 1])))
+                                {
+                                    verify = true;
+                                }
+                                else
+                                {
+                                    Log.Do(LogLevel.Warning, "Cannot verify signature of package " + recv[0]);
+                                }
+
+                            }
+                            catch (Exception x)
+                            {
+                                Log.Do(LogLevel.Error, "Error using RSACryptoServiceProvider: " + x.Message);
+                            }
+                        }
+                        Log.Do(LogLevel.Debug, recv[0] + " received. " + (verify ? "Successfully verified" : "Verification error"));
                     }
-                    Log.Do(LogLevel.Debug, recv[0] + " received. " + (verify ? "Successfully verified" : "Verification error"));
                 }
-            }
 
-            //Time check: Only process one request per second to limit server load:
-            long tick = DateTime.Now.Ticks;
-            TimeSpan n = new TimeSpan(tick - lastTicks);
-            lastTicks = tick;
-            if (n.TotalSeconds < 2)
-                Thread.Sleep(1000); //Sorry, client. Wait a second, will you?
+                //Time check: Only process one request per second to limit server load:
+                long tick = DateTime.Now.Ticks;
+                TimeSpan n = new TimeSpan(tick - lastTicks);
+                lastTicks = tick;
+                if (n.TotalSeconds < 2)
+                    Thread.Sleep(1000); //Sorry, client. Wait a second, will you?
 
-            if (verify)
-            {
-                switch (recv[0])
+                if (verify)
                 {
-                    case "ping":
-                        break;
-                    case "update":
-                        if (update != null)
-                            update();
-                        break;
-                    case "backup":
-                        if (backup != null)
-                            backup();
-                        break;
-                    case "restore":
-                        if (restore != null)
-                            restore(recv[1], recv[2]);
-                        break;
-                    case "loadbackup":
-                        if (loadbackup != null)
-                            loadbackup(recv[1]);
-                        break;
-                    case "getbackupsets":
-                        if (getbackupsets != null)
-                            retval = getbackupsets();
-                        break;
-                    case "getbackupentities":
-                        Console.WriteLine("Getting backup entities");
-                        retval = getbackupentities();
-                        break;
-                    case "getentity":
-                        Console.WriteLine("Getting entity {0}", recv[1]);
-                        retval = getentity(recv[1]);
-                        break;
-                    default:
-                        retval = "Invalid query: " + recv[0];
-                        Console.WriteLine("Invalid query: " + recv[0]);
-                        break;
+                    switch (recv[0])
+                    {
+                        case "ping":
+                            break;
+                        case "update":
+                            if (update != null)
+                                update();
+                            break;
+                        case "backup":
+                            if (backup != null)
+                                backup();
+                            break;
+                        case "restore":
+                            if (restore != null)
+                                restore(recv[1], recv[2]);
+                            break;
+                        case "loadbackup":
+                            if (loadbackup != null)
+                                loadbackup(recv[1]);
+                            break;
+                        case "getbackupsets":
+                            if (getbackupsets != null)
+                                retval = getbackupsets();
+                            break;
+                        case "getbackupentities":
+                            Console.WriteLine("Getting backup entities");
+                            retval = getbackupentities();
+                            break;
+                        case "getentity":
+                            Console.WriteLine("Getting entity {0}", recv[1]);
+                            retval = getentity(recv[1]);
+                            break;
+                        default:
+                            retval = "Invalid query: " + recv[0];
+                            Console.WriteLine("Invalid query: " + recv[0]);
+                            break;
+                    }
                 }
+
+                writer.WriteLine(retval);
+                writer.Flush();
+
+                writer.Close();
+                clientStream.Close();
             }
-
-            writer.WriteLine(retval);
-            writer.Flush();
-
-            writer.Close();
-            clientStream.Close();
-            client.Close();
+            catch (IOException x)
+            {
+                // A client that went away or sent nothing ends only its own request
+                Log.Do(LogLevel.Warning, "Error handling request: " + x.Message);
+            }
+            finally
+            {
+                client.Close();
+            }
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -37,6 +40,23 @@ public class AgentTests
         Assert.Equal("", Rig.Raw(rig.AgentPort, "getbackupentities\nbm90IGEgc2lnbmF0dXJl"));
         Assert.Equal("", rig.SendFrom(rig.Folder("another-master"), "getbackupentities"));
         Assert.Equal("Invalid query: frobnicate", rig.Send("frobnicate"));
+    }
+
+    [Fact]
+    public void ThePortServesOthersWhileAClientSendsNothingOrLeavesBeforeItsAnswer()
+    {
+        using Rig rig = new Rig();
+        using (TcpClient silent = new TcpClient("127.0.0.1", rig.AgentPort))
+        {
+            Task<string> ping = Task.Run(() => Rig.Raw(rig.AgentPort, "ping"));
+            Assert.True(ping.Wait(30000), "No answer while a client sends nothing");
+        }
+        using (TcpClient leaving = new TcpClient("127.0.0.1", rig.AgentPort))
+        {
+            leaving.LingerState = new LingerOption(true, 0);
+            leaving.GetStream().Write(Encoding.ASCII.GetBytes("ping"));
+        }
+        Assert.Equal("", Rig.Raw(rig.AgentPort, "ping"));
     }
 
     [Fact]

@@ -39,6 +39,8 @@ public class FolderTests
         JArray entities = JArray.Parse(rig.Send("getentity", "Filesystem" + data));
         Assert.Equal(new[] { "Filesystem" + data + "/sub", "Filesystem" + data + "/a.txt" }, entities.Select(e => (string)e["FullName"]));
         Assert.Equal(new[] { true, false }, entities.Select(e => (bool)e["IsDirectory"]));
+        rig.Send("getentity", "Filesystem" + data + "/missing");
+        Assert.Equal("", Rig.Raw(rig.AgentPort, "ping"));
     }
 
     [Fact]
