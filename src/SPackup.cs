@@ -547,7 +547,8 @@ public class SPackup {
 					else Log.Do(LogLevel.Warning, "Error verifying signature: " + message + " (Original message: " + response + ")");
 			} catch(Exception e) {
 				Log.Do(LogLevel.Warning, "Error decrypting message: " + response + " (" + e.Message + ")");
-				return response;
+				// Not decrypted means not verified: never loaded as settings, it only leads the caller to register
+				return response == "" ? "" : "Not decrypted: " + response;
 			}
 		} catch(WebException e){
 			Log.Do(LogLevel.Error, "Error asking server: " + what + " (" + e.Message + ")");
