@@ -46,7 +46,7 @@ public class MySQL : Backupresource
             List<Entity> list = new List<Entity>();
 
             //Get all databases from mysql
-            Process p = CreateMySQL("-B -u" + QuoteArg(cred.User) + " -p" + QuoteArg(cred.Password) + " -e\"SHOW DATABASES;\"", cred.Password);
+            using Process p = CreateMySQL("-B -u" + QuoteArg(cred.User) + " -e\"SHOW DATABASES;\"", cred.Password);
 
             int i = 0;
             while (!p.StandardOutput.EndOfStream)
@@ -90,7 +90,7 @@ public class MySQL : Backupresource
         string ot = "";
         foreach (Credential cred in GetCredentials("MySQL"))
         {
-            Process p = CreateMySQLDump("-u" + QuoteArg(cred.User) + " -p" + QuoteArg(cred.Password) + " " + QuoteArg(entity) + " --result-file=" + QuoteArg(dumppath), cred.Password);
+            using Process p = CreateMySQLDump("-u" + QuoteArg(cred.User) + " " + QuoteArg(entity) + " --result-file=" + QuoteArg(dumppath), cred.Password);
             ot = "";
             while (!p.StandardOutput.EndOfStream)
             {
@@ -163,7 +163,7 @@ public class MySQL : Backupresource
             suc = false;
             foreach (Credential cred in GetCredentials("MySQL"))
             {
-                Process p1 = CreateMySQL("-u" + QuoteArg(cred.User) + " -p" + QuoteArg(cred.Password) + " -e " + QuoteArg("CREATE DATABASE " + QuoteIdentifier(target) + ";"), cred.Password);
+                using Process p1 = CreateMySQL("-u" + QuoteArg(cred.User) + " -e " + QuoteArg("CREATE DATABASE " + QuoteIdentifier(target) + ";"), cred.Password);
                 ot = "";
                 while (!p1.StandardOutput.EndOfStream)
                 {
@@ -189,7 +189,7 @@ public class MySQL : Backupresource
         suc = false;
         foreach (Credential cred in GetCredentials("MySQL"))
         {
-            Process p = CreateMySQL("-u" + QuoteArg(cred.User) + " -p" + QuoteArg(cred.Password) + " " + QuoteArg(target) + " -e " + QuoteArg("source " + e["RestorePath"]), cred.Password);
+            using Process p = CreateMySQL("-u" + QuoteArg(cred.User) + " " + QuoteArg(target) + " -e " + QuoteArg("source " + e["RestorePath"]), cred.Password);
             ot = "";
             while (!p.StandardOutput.EndOfStream)
             {
@@ -246,6 +246,8 @@ public class MySQL : Backupresource
         p.StartInfo.UseShellExecute = false;
         p.StartInfo.RedirectStandardOutput = true;
         p.StartInfo.CreateNoWindow = true;
+        // The password goes in the environment, which other users can't read, not in the arguments
+        p.StartInfo.Environment["MYSQL_PWD"] = secret;
         Log.Do(LogLevel.Debug, "Running mysql " + HideSecret(args, secret));
         p.Start();
         return p;
@@ -260,6 +262,8 @@ public class MySQL : Backupresource
         p.StartInfo.UseShellExecute = false;
         p.StartInfo.RedirectStandardOutput = true;
         p.StartInfo.CreateNoWindow = true;
+        // The password goes in the environment, which other users can't read, not in the arguments
+        p.StartInfo.Environment["MYSQL_PWD"] = secret;
         Log.Do(LogLevel.Debug, "Running mysqldump " + HideSecret(args, secret));
         p.Start();
         return p;
