@@ -117,13 +117,12 @@ public class Filesystem : Backupresource
     Entity e = new Entity();
 
     DateTime zeroTime = new DateTime(1970, 1, 1,0,0,0,0);
-    // Both the epoch and LastWriteTime are local, so the difference is UTC epoch seconds, e.g.
-    // 1970-01-01 00:01:00 UTC gives 60.
-    DateTime offsetZeroTime = zeroTime.ToLocalTime();
+    // Both the epoch and LastWriteTimeUtc are UTC, so the difference is UTC epoch seconds, e.g.
+    // 1970-01-01 00:01:00 UTC gives 60, whatever the local offset then and now.
 
     e.IsDirectory = (file.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
     e.FullName = file.FullName;
-    e.LastWriteTime = (file.LastWriteTime - offsetZeroTime).TotalSeconds;
+    e.LastWriteTime = (file.LastWriteTimeUtc - zeroTime).TotalSeconds;
     e.Name = file.Name;
     return e;
   }
@@ -133,12 +132,11 @@ public class Filesystem : Backupresource
     Entity e = new Entity();
 
     DateTime zeroTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-    // Same local epoch as for files, so folder times share the scale.
-    DateTime offsetZeroTime = zeroTime.ToLocalTime();
+    // Same UTC epoch as for files, so folder times share the scale.
 
     e.IsDirectory = (directory.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
     e.FullName = directory.FullName;
-    e.LastWriteTime = (directory.LastWriteTime - offsetZeroTime).TotalSeconds;
+    e.LastWriteTime = (directory.LastWriteTimeUtc - zeroTime).TotalSeconds;
     e.Name = directory.Name;
     return e;
   }

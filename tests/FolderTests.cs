@@ -36,7 +36,9 @@ public class FolderTests
         Assert.Contains("\"FullName\":\"Filesystem\"", rig.Send("getbackupentities"));
         JArray root = JArray.Parse(rig.Send("getentity", "Filesystem"));
         Assert.Equal("Filesystem/", (string)Assert.Single(root)["FullName"]);
+        File.SetLastWriteTimeUtc(Path.Combine(data, "a.txt"), new DateTime(2020, 7, 1, 12, 0, 0, DateTimeKind.Utc));
         JArray entities = JArray.Parse(rig.Send("getentity", "Filesystem" + data));
+        Assert.Equal(1593604800, (double)entities[1]["LastWriteTime"]);
         Assert.Equal(new[] { "Filesystem" + data + "/sub", "Filesystem" + data + "/a.txt" }, entities.Select(e => (string)e["FullName"]));
         Assert.Equal(new[] { true, false }, entities.Select(e => (bool)e["IsDirectory"]));
         rig.Send("getentity", "Filesystem" + data + "/missing");

@@ -212,8 +212,8 @@ public sealed class Rig : IDisposable
             UseShellExecute = false
         };
         info.Environment["VBOX_USER_HOME"] = Path.Combine(Root, "vbox");
-        // Away from UTC, so that a backup's time that is turned back the wrong way shows
-        info.Environment["TZ"] = "Asia/Tokyo";
+        // Away from UTC and with summer time, so that a time that is turned the wrong way shows
+        info.Environment["TZ"] = "Europe/Berlin";
         Process process = Process.Start(info);
         foreach (StreamReader reader in output == null ? new StreamReader[0] : new[] { process.StandardOutput, process.StandardError })
         {
