@@ -143,7 +143,10 @@ public class Settings
             if (!String.IsNullOrEmpty(l))
             {
                 if (!Int32.TryParse(l, out MySettings.LocalPort))
+                {
+                    MySettings.LocalPort = 4000;
                     Console.WriteLine("Invalid port number. Using default 4000");
+                }
             }
 
             return MySettings;
