@@ -3,7 +3,8 @@ using System.Net;
 
 public class MyWebClient : WebClient
 {
-    private int timeout;
+    // WebRequest's own default, until a caller sets another
+    private int timeout = 100000;
     public int Timeout
     {
         get { return timeout; }
