@@ -199,7 +199,9 @@ public class SPackup {
 				Log.Do(LogLevel.Debug, "Adding final path to list of backups: " + backupEntity["FinalPath"]);
 				folders.Add(backupEntity["FinalPath"]);
 			} catch(BackupException e){
-				report["Error"] = "Error preparing backup " + backupEntity.FullName + ": " + e.Message;
+				if(report.ContainsKey("Error"))
+					report["Error"] += " Error preparing backup " + backupEntity.FullName + ": " + e.Message;
+				else report["Error"] = "Error preparing backup " + backupEntity.FullName + ": " + e.Message;
 			}
 		}
 
