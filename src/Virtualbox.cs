@@ -37,7 +37,7 @@ public class Virtualbox : Backupresource
             return list;
 
         //Get a list of all configured VMs:
-        Process p = CreateVboxmanage("list vms");
+        using Process p = CreateVboxmanage("list vms");
         while (!p.StandardOutput.EndOfStream)
         {
             string line = p.StandardOutput.ReadLine();
@@ -78,7 +78,7 @@ public class Virtualbox : Backupresource
         if (snapfolder == null)
             throw new BackupException("No snapshot folder found for vm " + entity);
 
-        Process p = CreateVboxmanage("snapshot " + QuoteArg(entity) + " list --machinereadable");
+        using Process p = CreateVboxmanage("snapshot " + QuoteArg(entity) + " list --machinereadable");
         while (!p.StandardOutput.EndOfStream)
         {
             string line = p.StandardOutput.ReadLine();
@@ -90,15 +90,15 @@ public class Virtualbox : Backupresource
 
 
         string name = "SPackup-" + GetName() + "-" + e.Name;
-        p = CreateVboxmanage("-q snapshot " + QuoteArg(entity) + " take " + QuoteArg(name) + " --description \"Snapshot for SPackup\", --live");
+        using Process take = CreateVboxmanage("-q snapshot " + QuoteArg(entity) + " take " + QuoteArg(name) + " --description \"Snapshot for SPackup\", --live");
         string o = "";
-        while (!p.StandardOutput.EndOfStream)
+        while (!take.StandardOutput.EndOfStream)
         {
-            o = o + p.StandardOutput.ReadLine() + "\n";
+            o = o + take.StandardOutput.ReadLine() + "\n";
         }
-        while (!p.HasExited)
+        while (!take.HasExited)
                 Thread.Sleep(100);
-        if (p.ExitCode != 0)
+        if (take.ExitCode != 0)
             throw new BackupException("Error creating VM Snapshot: " + o);
 
         string fname = Path.Combine(snapfolder, name);
@@ -151,7 +151,7 @@ public class Virtualbox : Backupresource
 
         //Delete all snapshots
         string o = "";
-        Process p = CreateVboxmanage("-q snapshot " + QuoteArg(entity) + " delete " + QuoteArg(name));
+        using Process p = CreateVboxmanage("-q snapshot " + QuoteArg(entity) + " delete " + QuoteArg(name));
         while (!p.StandardOutput.EndOfStream)
         {
             o = o + p.StandardOutput.ReadLine() + "\n";
@@ -229,7 +229,7 @@ public class Virtualbox : Backupresource
     private string GetSnapshotFolder(string entity)
     {
         string ret = null;
-        Process p = CreateVboxmanage("showvminfo " + QuoteArg(entity) + " --machinereadable");
+        using Process p = CreateVboxmanage("showvminfo " + QuoteArg(entity) + " --machinereadable");
         while (!p.StandardOutput.EndOfStream)
         {
             string line = p.StandardOutput.ReadLine();
