@@ -280,55 +280,62 @@ public class SPackup {
 				Log.Do(LogLevel.Error, source.FullName + " was not handled properly by Backupresource. Can not restore it");
 			} else {
 				Log.Do(LogLevel.Debug, "Looking for file " + source["FinalPath"] + " in backup sets");
-				Duplicati.Library.Main.Interface iface = new Duplicati.Library.Main.Interface(MySettings.GetBackupTarget(), options);
-				string[] sourceFolders = iface.ListSourceFolders();
-				foreach(string file in iface.ListCurrentFiles()){
-					int    sourceFolderIndex;
-					string relativeFile;
-					if(sourceFolders.Length == 1){
-						sourceFolderIndex = 0;
-						relativeFile = file;
-					} else {
-						int slash = file.IndexOf("/");
-						int backslash = file.IndexOf("\\");
-						if(slash == -1 || backslash != -1 && backslash < slash)
-							slash = backslash;
-						try {
-							sourceFolderIndex = Convert.ToInt32(file.Substring(0, slash));
-							relativeFile      = file.Substring(slash + 1);
-						} catch(FormatException e){
-							Log.Do(LogLevel.Error, "Can't parse file name " + file + " (" + e.Message + ")");
-							continue;
+				try {
+					Duplicati.Library.Main.Interface iface = new Duplicati.Library.Main.Interface(MySettings.GetBackupTarget(), options);
+					string[] sourceFolders = iface.ListSourceFolders();
+					foreach(string file in iface.ListCurrentFiles()){
+						int    sourceFolderIndex;
+						string relativeFile;
+						if(sourceFolders.Length == 1){
+							sourceFolderIndex = 0;
+							relativeFile = file;
+						} else {
+							int slash = file.IndexOf("/");
+							int backslash = file.IndexOf("\\");
+							if(slash == -1 || backslash != -1 && backslash < slash)
+								slash = backslash;
+							try {
+								sourceFolderIndex = Convert.ToInt32(file.Substring(0, slash));
+								relativeFile      = file.Substring(slash + 1);
+							} catch(FormatException e){
+								Log.Do(LogLevel.Error, "Can't parse file name " + file + " (" + e.Message + ")");
+								continue;
+							}
+						}
+						string fileInDatabase = sourceFolders[sourceFolderIndex] + relativeFile;
+						string chosenTarget   = source["FinalPath"];
+						while(fileInDatabase[fileInDatabase.Length - 1] == '/' || fileInDatabase[fileInDatabase.Length - 1] == '\\')
+							fileInDatabase    = fileInDatabase.Substring(0, fileInDatabase.Length - 1);
+						while(chosenTarget[chosenTarget.Length       - 1] == '/' || chosenTarget[chosenTarget.Length       - 1] == '\\')
+							chosenTarget    = chosenTarget.Substring(0, chosenTarget.Length - 1);
+						if(fileInDatabase.ToLower().StartsWith(chosenTarget.ToLower()) && (fileInDatabase.Length == chosenTarget.Length || fileInDatabase[chosenTarget.Length] == '/' || fileInDatabase[chosenTarget.Length] == '\\')){
+							Entity cleanEntity = new Entity(source);
+							cleanEntity["SourceFolder"] = sourceFolders[sourceFolderIndex];
+							cleanEntity["Directory"] = relativeFile;
+							if(sourceFolders.Length == 1)
+								cleanEntity["RestorePath"] = Path.Combine(backups[0], relativeFile);
+							else cleanEntity["RestorePath"] = Path.Combine(backups[0], new DirectoryInfo(sourceFolders[sourceFolderIndex]).Name, relativeFile);
+							if(sameBackupResource){
+								cleanTasks.Add(cleanEntity);
+								cleanTasks.Add(target);
+							}
+							if(String.IsNullOrEmpty(options["file-to-restore"]))
+								options["file-to-restore"] = file;
+							else switch(Environment.OSVersion.Platform){
+								case(PlatformID.Win32NT):
+									options["file-to-restore"] += ";" + file;
+									break;
+								default:
+									options["file-to-restore"] += ":" + file;
+									break;
+							}
 						}
 					}
-					string fileInDatabase = sourceFolders[sourceFolderIndex] + relativeFile;
-					string chosenTarget   = source["FinalPath"];
-					while(fileInDatabase[fileInDatabase.Length - 1] == '/' || fileInDatabase[fileInDatabase.Length - 1] == '\\')
-						fileInDatabase    = fileInDatabase.Substring(0, fileInDatabase.Length - 1);
-					while(chosenTarget[chosenTarget.Length       - 1] == '/' || chosenTarget[chosenTarget.Length       - 1] == '\\')
-						chosenTarget    = chosenTarget.Substring(0, chosenTarget.Length - 1);
-					if(fileInDatabase.ToLower().StartsWith(chosenTarget.ToLower()) && (fileInDatabase.Length == chosenTarget.Length || fileInDatabase[chosenTarget.Length] == '/' || fileInDatabase[chosenTarget.Length] == '\\')){
-						Entity cleanEntity = new Entity(source);
-						cleanEntity["SourceFolder"] = sourceFolders[sourceFolderIndex];
-						cleanEntity["Directory"] = relativeFile;
-						if(sourceFolders.Length == 1)
-							cleanEntity["RestorePath"] = Path.Combine(backups[0], relativeFile);
-						else cleanEntity["RestorePath"] = Path.Combine(backups[0], new DirectoryInfo(sourceFolders[sourceFolderIndex]).Name, relativeFile);
-						if(sameBackupResource){
-							cleanTasks.Add(cleanEntity);
-							cleanTasks.Add(target);
-						}
-						if(String.IsNullOrEmpty(options["file-to-restore"]))
-							options["file-to-restore"] = file;
-						else switch(Environment.OSVersion.Platform){
-							case(PlatformID.Win32NT):
-								options["file-to-restore"] += ";" + file;
-								break;
-							default:
-								options["file-to-restore"] += ":" + file;
-								break;
-						}
-					}
+				} catch(Exception e){
+					Log.Do(LogLevel.Error, "Unable to list backup files for entity " + source.FullName + ": " + e.Message);
+					if(report.ContainsKey("Error"))
+						report["Error"] += " Unable to list backup files for entity " + source.FullName + ": " + e.Message;
+					else report["Error"] = "Unable to list backup files for entity " + source.FullName + ": " + e.Message;
 				}
 			}
 		}
@@ -390,7 +397,13 @@ public class SPackup {
 		Log.Do(LogLevel.Debug, options);
 
 		string backendURI          = MySettings.GetBackupTarget();
-		List<string> backupEntries  = ListFiles(backendURI, options);
+		List<string> backupEntries;
+		try {
+			backupEntries           = ListFiles(backendURI, options);
+		} catch(Exception e){
+			Log.Do(LogLevel.Error, "Can not list backup files: " + e.Message);
+			return;
+		}
 		NameValueCollection values  = new NameValueCollection();
 		values["backup"]           = JsonConvert.SerializeObject(backupEntries);
 		values["date"]             = date;

@@ -88,6 +88,8 @@ public class FolderTests
         rig.Send("backup");
         rig.WaitForReport(2);
         string time = JArray.Parse(rig.Send("getbackupsets"))[0]["Time"].ToString();
+        // A time before every set can't be loaded, and the agent goes on
+        rig.Send("loadbackup", "0");
         rig.Send("loadbackup", time);
         JObject loaded = rig.WaitForMaster("saveloadedbackup");
         Assert.Equal(time, (string)loaded["date"]);
@@ -122,6 +124,9 @@ public class FolderTests
         Assert.Equal("deep", File.ReadAllText(Path.Combine(elsewhere, "b.txt")));
         string restore = Path.Combine(rig.AgentDir, "Restore");
         Assert.False(Directory.Exists(restore) && Directory.EnumerateFileSystemEntries(restore).Any());
+
+        rig.Send("restore", "0", entities.ToString(Newtonsoft.Json.Formatting.None));
+        Assert.NotEqual("", (string)rig.WaitForReport(3)["Error"]);
     }
 
     [Fact]
