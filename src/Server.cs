@@ -278,9 +278,9 @@ public class Server
                 writer.Close();
                 clientStream.Close();
             }
-            catch (IOException x)
+            catch (Exception x) when (x is IOException || x is UnauthorizedAccessException)
             {
-                // A client that went away or sent nothing ends only its own request
+                // A client that went away or sent nothing, or a folder that can't be read, ends only its own request
                 Log.Do(LogLevel.Warning, "Error handling request: " + x.Message);
             }
             finally
