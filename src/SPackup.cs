@@ -155,18 +155,18 @@ public class SPackup {
 	}
 
 	public static void BackupRequested(){
-		Thread Threadingsprawl = new Thread(() => Backup(null));
-		Threadingsprawl.Start();
+		Thread thread = new Thread(() => Backup(null));
+		thread.Start();
 	}
 
 	public static void RestoreRequested(string date, string folders){
-		Thread Threadingsprawl = new Thread(() => Restore(date, folders));
-		Threadingsprawl.Start();
+		Thread thread = new Thread(() => Restore(date, folders));
+		thread.Start();
 	}
 
 	public static void ListFilesRequested(string date){
-		Thread Threadingsprawl = new Thread(() => ListFiles(date));
-		Threadingsprawl.Start();
+		Thread thread = new Thread(() => ListFiles(date));
+		thread.Start();
 	}
 
 	public static string GetBackupSetsRequested(){
