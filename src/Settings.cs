@@ -51,17 +51,17 @@ public class Settings
 
     public Dictionary<string, string> GetStandardOptions()
     {
-        Dictionary<string, string> things = new Dictionary<string, string>();
+        Dictionary<string, string> options = new Dictionary<string, string>();
         foreach (KeyValuePair<string, string> pair in TargetOptions)
-            things[pair.Key] = pair.Value;
+            options[pair.Key] = pair.Value;
 
-        if (things.ContainsKey("use-sftp-application"))
+        if (options.ContainsKey("use-sftp-application"))
         {
-            things["disable-streaming-transfers"] = "true";
+            options["disable-streaming-transfers"] = "true";
         }
 
-        things["passphrase"] = Password;
-        return things;
+        options["passphrase"] = Password;
+        return options;
     }
 
 
@@ -98,11 +98,11 @@ public class Settings
         //Hide sensible data
         string pw = MySettings.Password;
         int count = MySettings.Credentials == null ? 0 : MySettings.Credentials.Length;
-        string[] mcs = new string[count];
+        string[] credentialPasswords = new string[count];
         MySettings.Password = "xxx";
         for (int i = 0; i < count; i++)
         {
-            mcs[i] = MySettings.Credentials[i].Password;
+            credentialPasswords[i] = MySettings.Credentials[i].Password;
             MySettings.Credentials[i].Password = "xxx";
         }
 
@@ -112,7 +112,7 @@ public class Settings
         MySettings.Password = pw;
         for (int i = 0; i < count; i++)
         {
-            MySettings.Credentials[i].Password = mcs[i];
+            MySettings.Credentials[i].Password = credentialPasswords[i];
         }
     }
 
@@ -138,11 +138,11 @@ public class Settings
             Console.WriteLine("Please enter the local communication port:");
             Console.Write("> [4000] ");
             
-            string l = Console.ReadLine();
+            string port = Console.ReadLine();
             MySettings.LocalPort = 4000;
-            if (!String.IsNullOrEmpty(l))
+            if (!String.IsNullOrEmpty(port))
             {
-                if (!Int32.TryParse(l, out MySettings.LocalPort))
+                if (!Int32.TryParse(port, out MySettings.LocalPort))
                 {
                     MySettings.LocalPort = 4000;
                     Console.WriteLine("Invalid port number. Using default 4000");
