@@ -26,8 +26,7 @@ public class MyBackup
     public MyBackup(ManifestEntry backup)
     {
         DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-        DateTime local = epoch.ToLocalTime(); 
-        Time = ((TimeSpan)(backup.Time - local)).TotalSeconds; //Time in seconds since 1-1-1970
+        Time = (backup.Time - epoch.ToLocalTime()).TotalSeconds; //Time in seconds since 1-1-1970
         IsEncrypted = backup.IsEncrypted;
         IsFull = backup.IsFull;
         FileSize = backup.Filesize;
