@@ -167,7 +167,7 @@ public class Server
                 StreamWriter writer = new StreamWriter(clientStream);
             
 
-                int bytesRead = clientStream.Read(buffer, 0, 4096);
+                int bytesRead = clientStream.Read(buffer, 0, buffer.Length);
                 if (bytesRead == 0)
                     continue;
 
