@@ -226,9 +226,9 @@ public class Server
 
                 //Time check: Only process one request per second to limit server load:
                 long tick = DateTime.Now.Ticks;
-                TimeSpan n = new TimeSpan(tick - lastTicks);
+                TimeSpan sinceLastRequest = new TimeSpan(tick - lastTicks);
                 lastTicks = tick;
-                if (n.TotalSeconds < 2)
+                if (sinceLastRequest.TotalSeconds < 2)
                     Thread.Sleep(1000); //Sorry, client. Wait a second, will you?
 
                 if (verify)
