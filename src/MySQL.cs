@@ -87,14 +87,14 @@ public class MySQL : Backupresource
             Log.Do(LogLevel.Warning, "Unable to create backup dump directory: " + ex.Message);
         }
         
-        string ot = "";
+        string output = "";
         foreach (Credential cred in GetCredentials("MySQL"))
         {
             using Process p = CreateMySQLDump("-u" + QuoteArg(cred.User) + " " + QuoteArg(entity) + " --result-file=" + QuoteArg(dumppath), cred.Password);
-            ot = "";
+            output = "";
             while (!p.StandardOutput.EndOfStream)
             {
-                ot += p.StandardOutput.ReadLine();
+                output += p.StandardOutput.ReadLine();
             }
             while (!p.HasExited)
                 Thread.Sleep(100);
@@ -105,7 +105,7 @@ public class MySQL : Backupresource
                 return;
             }
         }
-        throw new BackupException("Error creating MySQL dump: " + ot);
+        throw new BackupException("Error creating MySQL dump: " + output);
     }
 
     /// <summary>
@@ -143,72 +143,72 @@ public class MySQL : Backupresource
             return "MySQL dump file " + e["RestorePath"] + " does not exist";
 
         //Check if the target database exists
-        bool ex = false;
-        foreach (Entity c in GetEntities(""))
+        bool exists = false;
+        foreach (Entity database in GetEntities(""))
         {
-            if (c.Name == target)
+            if (database.Name == target)
             {
-                ex = true;
+                exists = true;
                 break;
             }
         }
 
-        string ot = "";
-        bool suc = false;
+        string output = "";
+        bool success = false;
 
         //If not, create the datatase
-        if (!ex)
+        if (!exists)
         {
-            ot = "";
-            suc = false;
+            output = "";
+            success = false;
             foreach (Credential cred in GetCredentials("MySQL"))
             {
                 using Process p1 = CreateMySQL("-u" + QuoteArg(cred.User) + " -e " + QuoteArg("CREATE DATABASE " + QuoteIdentifier(target) + ";"), cred.Password);
-                ot = "";
+                output = "";
                 while (!p1.StandardOutput.EndOfStream)
                 {
-                    ot += p1.StandardOutput.ReadLine();
+                    output += p1.StandardOutput.ReadLine();
                 }
                 while (!p1.HasExited)
                     Thread.Sleep(100);
 
                 if (p1.ExitCode == 0)
                 {
-                    suc = true;
+                    success = true;
                     break;
                 }
             }
-            if (!suc)
+            if (!success)
             {
-                throw new BackupException("Unable to create target database: " + ot);
+                throw new BackupException("Unable to create target database: " + output);
             }
         }
 
         //Load backup
-        ot = "";
-        suc = false;
+        output = "";
+        success = false;
         foreach (Credential cred in GetCredentials("MySQL"))
         {
             using Process p = CreateMySQL("-u" + QuoteArg(cred.User) + " " + QuoteArg(target) + " -e " + QuoteArg("source " + e["RestorePath"]), cred.Password);
-            ot = "";
+            output = "";
             while (!p.StandardOutput.EndOfStream)
             {
-                ot += p.StandardOutput.ReadLine();
+                output += p.StandardOutput.ReadLine();
             }
             while (!p.HasExited)
                 Thread.Sleep(100);
 
             if (p.ExitCode == 0)
             {
-                suc = true;
+                success = true;
                 break;
             }
         }
-        if (!suc)
+        if (!success)
         {
-            throw new BackupException("Unable to restore database from dump file: " + ot);
+            throw new BackupException("Unable to restore database from dump file: " + output);
         }
-        return ot;
+        return output;
     }
 
     /// <summary>
