@@ -44,19 +44,19 @@ public class Virtualbox : Backupresource
             if (String.IsNullOrEmpty(line))
                 continue;
 
-            int oc = line.LastIndexOf("{");
-            int cc = line.LastIndexOf("}");
-            if (oc == -1 || cc == -1)
+            int openBrace = line.LastIndexOf("{");
+            int closeBrace = line.LastIndexOf("}");
+            if (openBrace == -1 || closeBrace == -1)
             {
                 Log.Do(LogLevel.Info, "Computer has no virtual machines: " + line);
                 continue;
             }
 
-            string name = line.Substring(0, oc).Trim();
+            string name = line.Substring(0, openBrace).Trim();
             if (name[0] == '"' && name[name.Length - 1] == '"')
                 name = name.Substring(1, name.Length - 2);
 
-            string uuid = line.Substring(oc, cc - oc + 1);
+            string uuid = line.Substring(openBrace, closeBrace - openBrace + 1);
 
             Entity e = new Entity();
             e.Name = name;
@@ -91,15 +91,15 @@ public class Virtualbox : Backupresource
 
         string name = "SPackup-" + GetName() + "-" + e.Name;
         using Process take = CreateVboxmanage("-q snapshot " + QuoteArg(entity) + " take " + QuoteArg(name) + " --description \"Snapshot for SPackup\", --live");
-        string o = "";
+        string output = "";
         while (!take.StandardOutput.EndOfStream)
         {
-            o = o + take.StandardOutput.ReadLine() + "\n";
+            output = output + take.StandardOutput.ReadLine() + "\n";
         }
         while (!take.HasExited)
                 Thread.Sleep(100);
         if (take.ExitCode != 0)
-            throw new BackupException("Error creating VM Snapshot: " + o);
+            throw new BackupException("Error creating VM Snapshot: " + output);
 
         string fname = Path.Combine(snapfolder, name);
 
@@ -150,16 +150,16 @@ public class Virtualbox : Backupresource
         string name = "SPackup-" + GetName() + "-" + e.Name;
 
         //Delete all snapshots
-        string o = "";
+        string output = "";
         using Process p = CreateVboxmanage("-q snapshot " + QuoteArg(entity) + " delete " + QuoteArg(name));
         while (!p.StandardOutput.EndOfStream)
         {
-            o = o + p.StandardOutput.ReadLine() + "\n";
+            output = output + p.StandardOutput.ReadLine() + "\n";
         }
         while (!p.HasExited)
                 Thread.Sleep(100);
         if (p.ExitCode != 0)
-            throw new BackupException("Unable to clean up VM Snapshot: " + o);
+            throw new BackupException("Unable to clean up VM Snapshot: " + output);
 
 
         try
