@@ -293,13 +293,13 @@ public class MySQL : Backupresource
 
     private string SearchFile(DirectoryInfo info, string name)
     {
-        foreach (FileInfo d in info.EnumerateFiles())
+        foreach (FileInfo file in info.EnumerateFiles())
         {
-            string n = d.Name;
+            string n = file.Name;
             if (n.Length > name.Length)
                 n = n.Substring(0, name.Length);
             if (n == name)
-                return d.FullName;
+                return file.FullName;
         }
         foreach (DirectoryInfo d in info.EnumerateDirectories())
         {

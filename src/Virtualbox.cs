@@ -101,16 +101,16 @@ public class Virtualbox : Backupresource
         if (take.ExitCode != 0)
             throw new BackupException("Error creating VM Snapshot: " + output);
 
-        string fname = Path.Combine(snapfolder, name);
+        string backupFolder = Path.Combine(snapfolder, name);
 
         //Now move all folders created in the snapfolder during backup into another folder created in the snapfolder
         try
         {
-            Directory.CreateDirectory(fname);
+            Directory.CreateDirectory(backupFolder);
         }
         catch (IOException x)
         {
-            throw new BackupException("Can't create folder " + fname + ": " + x.Message);
+            throw new BackupException("Can't create folder " + backupFolder + ": " + x.Message);
         }
 
         //Move all folders into new folder
@@ -119,27 +119,27 @@ public class Virtualbox : Backupresource
         {
             try
             {
-                if (d.FullName != fname)
-                    Directory.Move(d.FullName, Path.Combine(fname, d.Name));
+                if (d.FullName != backupFolder)
+                    Directory.Move(d.FullName, Path.Combine(backupFolder, d.Name));
             }
             catch (IOException x)
             {
-                throw new BackupException("Can't move snapshot folder: " + d.FullName + " --> " + fname + ": " + x.Message);
+                throw new BackupException("Can't move snapshot folder: " + d.FullName + " --> " + backupFolder + ": " + x.Message);
             }
         }
         //Move all config files into new folder
-        foreach (FileInfo d in root.EnumerateFiles())
+        foreach (FileInfo file in root.EnumerateFiles())
         {
             try
             {
-                File.Move(d.FullName, Path.Combine(fname, d.Name));
+                File.Move(file.FullName, Path.Combine(backupFolder, file.Name));
             }
             catch (IOException x)
             {
-                throw new BackupException("Can't move snapshot file: " + d.FullName + " --> " + fname + ": " + x.Message);
+                throw new BackupException("Can't move snapshot file: " + file.FullName + " --> " + backupFolder + ": " + x.Message);
             }
         }
-        e["FinalPath"] = fname;
+        e["FinalPath"] = backupFolder;
     }
 
     /// <summary>
@@ -271,13 +271,13 @@ public class Virtualbox : Backupresource
 
     private string SearchVboxmanage(DirectoryInfo info)
     {
-        foreach (FileInfo d in info.EnumerateFiles())
+        foreach (FileInfo file in info.EnumerateFiles())
         {
-            string n = d.Name;
+            string n = file.Name;
             if (n.Length > 10)
                 n = n.Substring(0, 10);
             if (n == "vboxmanage")
-                return d.FullName;
+                return file.FullName;
         }
         foreach (DirectoryInfo d in info.EnumerateDirectories())
         {
