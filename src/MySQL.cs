@@ -227,16 +227,6 @@ public class MySQL : Backupresource
         return "`" + (name ?? "").Replace("`", "``") + "`";
     }
 
-    /// <summary>
-    /// Hides the password in command line arguments that are written to the log
-    /// </summary>
-    private static string HideSecret(string args, string secret)
-    {
-        if (String.IsNullOrEmpty(secret))
-            return args;
-        return args.Replace(QuoteArg(secret), "\"xxx\"");
-    }
-
     private Process CreateMySQL(string args, string secret)
     {
         Process p = new Process();
@@ -248,7 +238,7 @@ public class MySQL : Backupresource
         p.StartInfo.CreateNoWindow = true;
         // The password goes in the environment, which other users can't read, not in the arguments
         p.StartInfo.Environment["MYSQL_PWD"] = secret;
-        Log.Do(LogLevel.Debug, "Running mysql " + HideSecret(args, secret));
+        Log.Do(LogLevel.Debug, "Running mysql " + args);
         p.Start();
         return p;
     }
@@ -264,7 +254,7 @@ public class MySQL : Backupresource
         p.StartInfo.CreateNoWindow = true;
         // The password goes in the environment, which other users can't read, not in the arguments
         p.StartInfo.Environment["MYSQL_PWD"] = secret;
-        Log.Do(LogLevel.Debug, "Running mysqldump " + HideSecret(args, secret));
+        Log.Do(LogLevel.Debug, "Running mysqldump " + args);
         p.Start();
         return p;
     }
